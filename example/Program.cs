@@ -11,7 +11,7 @@ static class Program
     static void Main()
     {
         Assembly.Load("assembly_valheim");
-        var manager = new GameObject("BepInEx_Manager");
+        var manager = new GameObject();
         // Load order: the hard dependency first. Every PluginInfo is registered before any Start.
         foreach (BaseUnityPlugin plugin in new BaseUnityPlugin[]
             { manager.AddComponent<OverhaulMod.OverhaulModPlugin>(), manager.AddComponent<PoVPerformanceOptimizer.Plugin>() })

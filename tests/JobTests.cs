@@ -96,6 +96,6 @@ public class JobTests : PluginTest
         Assert.Null(Get(null, "instance"));
         foreach (var flag in cleared) Assert.False((bool)Get(current, flag));
         Assert.False((bool)Call("MayPrecheck"));
-        Assert.True((bool)Call("AllowTerrainWork", new GameObject("tile").AddComponent<Heightmap>()));
+        Assert.True((bool)Call("AllowTerrainWork", new GameObject().AddComponent<Heightmap>()));
     }
 }

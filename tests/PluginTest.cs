@@ -50,7 +50,7 @@ public abstract class PluginTest : IDisposable
     protected Plugin Load(bool start, params Func<GameObject, BaseUnityPlugin>[] before)
     {
         Chainloader.PluginInfos.Clear();
-        var manager = new GameObject("BepInEx_Manager");
+        var manager = new GameObject();
         managers.Add(manager);
         foreach (var add in before)
         {

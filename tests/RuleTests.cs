@@ -32,8 +32,8 @@ public class TerrainRules : PluginTest
         Set(plugin, "terrainInstalled", true);
         Set(plugin, "terrainOn", true);
         ZNet.IsSinglePlayer = true;
-        Player.m_localPlayer = new GameObject("player").AddComponent<Player>();
-        Camera.main = new GameObject("camera").AddComponent<Camera>();
+        Player.m_localPlayer = new GameObject().AddComponent<Player>();
+        Camera.main = new GameObject().AddComponent<Camera>();
     }
 
     /// <summary>
@@ -41,7 +41,7 @@ public class TerrainRules : PluginTest
     /// </summary>
     static Heightmap Tile(float x, bool meshes = true)
     {
-        var tile = new GameObject("tile").AddComponent<Heightmap>();
+        var tile = new GameObject().AddComponent<Heightmap>();
         tile.transform.position = new Vector3(x, 0f, 0f);
         tile.m_width = 64;
         tile.m_scale = 1f;
@@ -142,7 +142,7 @@ public class TerrainRules : PluginTest
         Camera.main = new Camera();
         Assert.True(Allow(Tile(1000f)));
         Assert.Contains("Terrain pacing disabled; original path restored", TakeLog());
-        Camera.main = new GameObject("camera").AddComponent<Camera>();
+        Camera.main = new GameObject().AddComponent<Camera>();
         Assert.True(Allow(Tile(2000f)));
     }
 }

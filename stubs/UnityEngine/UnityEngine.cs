@@ -65,13 +65,11 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
 
-        public GameObject(string name)
+        public GameObject()
         {
-            this.name = name;
             transform = AddComponent<Transform>();
         }
 
-        public string name { get; set; }
         public Transform transform { get; }
 
         /// <summary>
