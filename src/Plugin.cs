@@ -909,8 +909,8 @@ namespace PoVPerformanceOptimizer
                     throw new InvalidOperationException("Unexpected rule signature");
                 // The key is compared with ldc.i4, so only enums or integers no wider than 32 bits
                 // are accepted; these all load as a 32-bit value.
-                var Kind = keyField.FieldType.IsEnum ? Enum.GetUnderlyingType(keyField.FieldType) : keyField.FieldType;
-                if (Kind != typeof(int) && Kind != typeof(uint) && Kind != typeof(short) && Kind != typeof(ushort) && Kind != typeof(byte) && Kind != typeof(sbyte))
+                var keyType = keyField.FieldType.IsEnum ? Enum.GetUnderlyingType(keyField.FieldType) : keyField.FieldType;
+                if (keyType != typeof(int) && keyType != typeof(uint) && keyType != typeof(short) && keyType != typeof(ushort) && keyType != typeof(byte) && keyType != typeof(sbyte))
                     throw new InvalidOperationException("Unexpected rule key type");
                 // Owned by the stat type with visibility checks skipped, so the method can read
                 // the private rules field directly.
