@@ -914,8 +914,8 @@ namespace PoVPerformanceOptimizer
                     throw new InvalidOperationException("Unexpected rule key type");
                 // Owned by the stat type with visibility checks skipped, so the method can read
                 // the private rules field directly.
-                var dynamic = new DynamicMethod("PoVFastPierceAny", typeof(bool), new[] { typeof(object) }, statType, true);
-                var il = dynamic.GetILGenerator();
+                var fastAny = new DynamicMethod("PoVFastPierceAny", typeof(bool), new[] { typeof(object) }, statType, true);
+                var il = fastAny.GetILGenerator();
                 var list = il.DeclareLocal(listType);
                 var index = il.DeclareLocal(typeof(int));
                 var rule = il.DeclareLocal(ruleType);
@@ -959,7 +959,7 @@ namespace PoVPerformanceOptimizer
                 il.MarkLabel(none);
                 il.Emit(OpCodes.Ldc_I4_0);
                 il.Emit(OpCodes.Ret);
-                pierceRawAny = (Func<object, bool>)dynamic.CreateDelegate(typeof(Func<object, bool>));
+                pierceRawAny = (Func<object, bool>)fastAny.CreateDelegate(typeof(Func<object, bool>));
                 // A quick check of the emitted code before it is used: a null argument must give
                 // false.
                 if (pierceRawAny(null)) throw new InvalidOperationException("Null test failed");
